@@ -117,7 +117,7 @@ namespace AndroidCam.Platform.Linux
                 _width = width;
                 _height = height;
                 _disconnectedSlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Disconnected);
-                _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyActive);
+                _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyPaused);
 
                 // A missing device is not an error: the sink stays inactive and later calls do
                 // nothing.
@@ -161,7 +161,7 @@ namespace AndroidCam.Platform.Linux
             {
                 // In privacy mode frames are dropped, so the privacy slate written by
                 // SetStateAsync stays shown.
-                if (_deviceStream is null || _state == VirtualCameraState.PrivacyActive)
+                if (_deviceStream is null || _state == VirtualCameraState.PrivacyPaused)
                     return ValueTask.CompletedTask;
 
                 // A size change, for example from 1920x1080 to 1280x720, rebuilds both slates and
@@ -171,7 +171,7 @@ namespace AndroidCam.Platform.Linux
                     _width = frame.Width;
                     _height = frame.Height;
                     _disconnectedSlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Disconnected);
-                    _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyActive);
+                    _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyPaused);
                     ConfigureFormatLocked(_width, _height);
                 }
 
@@ -193,7 +193,7 @@ namespace AndroidCam.Platform.Linux
 
                 // Only these two states draw a slate; other states, such as Streaming, wait for
                 // the next frame.
-                if (state == VirtualCameraState.PrivacyActive)
+                if (state == VirtualCameraState.PrivacyPaused)
                     WriteBytesLocked(_privacySlate);
                 else if (state == VirtualCameraState.Disconnected)
                     WriteBytesLocked(_disconnectedSlate);

@@ -86,7 +86,7 @@ namespace AndroidCam.Platform.Windows
                 // Rates below 1 are stored as 1, so fps 0 becomes 1.
                 _fps = Math.Max(fps, 1);
                 _disconnectedSlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Disconnected);
-                _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Privacy);
+                _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyPaused);
 
                 // The size depends only on slot count and stride, not on resolution, so any later
                 // frame fits if it is no longer than one stride.
@@ -124,7 +124,7 @@ namespace AndroidCam.Platform.Windows
             {
                 if (_accessor == null) return ValueTask.CompletedTask;
 
-                if (_state == VirtualCameraState.Privacy)
+                if (_state == VirtualCameraState.PrivacyPaused)
                     return ValueTask.CompletedTask; // Drop frames during privacy
 
                 // Slates are rebuilt at the new size so that later privacy or disconnect
@@ -134,13 +134,13 @@ namespace AndroidCam.Platform.Windows
                     _width = frame.Width;
                     _height = frame.Height;
                     _disconnectedSlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Disconnected);
-                    _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Privacy);
+                    _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyPaused);
                 }
 
                 // An accepted frame moves any state other than Privacy to Connected, so resuming
                 // after Disconnected needs no separate state call.
-                _state = VirtualCameraState.Connected;
-                WriteBufferLocked(frame.Data, frame.Width, frame.Height, VirtualCameraState.Connected);
+                _state = VirtualCameraState.Streaming;
+                WriteBufferLocked(frame.Data, frame.Width, frame.Height, VirtualCameraState.Streaming);
             }
             return ValueTask.CompletedTask;
         }
@@ -154,9 +154,9 @@ namespace AndroidCam.Platform.Windows
 
                 // Connected writes nothing here; the next frame replaces the slate. Leaving
                 // Privacy needs this call, because WriteFrameAsync drops frames while in Privacy.
-                if (state == VirtualCameraState.Privacy)
+                if (state == VirtualCameraState.PrivacyPaused)
                 {
-                    WriteBufferLocked(_privacySlate, _width, _height, VirtualCameraState.Privacy);
+                    WriteBufferLocked(_privacySlate, _width, _height, VirtualCameraState.PrivacyPaused);
                 }
                 else if (state == VirtualCameraState.Disconnected)
                 {
@@ -282,20 +282,20 @@ namespace AndroidCam.Platform.Windows
             // value is unchanged, and at 1,000,000 each tick becomes 10 units.
             var ticks100Ns = (ulong)(Stopwatch.GetTimestamp() * 10_000_000d / Stopwatch.Frequency);
             var header = new SharedVideoHeader(
-                magic: 0x4D414341,
-                version: 1,
-                width: (uint)width,
-                height: (uint)height,
-                fps: (uint)_fps,
-                pixelFormat: 1,
-                fieldMode: 1,
-                slotCount: (uint)_slotCount,
-                slotStride: (uint)_slotStride,
-                cameraState: state,
-                frameIndex: nextFrame,
-                captureTimestampTicks100Ns: ticks100Ns,
-                activeFrameBytes: (uint)nv12Data.Length,
-                payloadCrc32: 0);
+                Magic: 0x4D414341,
+                Version: 1,
+                Width: (uint)width,
+                Height: (uint)height,
+                FpsNum: (uint)_fps,
+                PixelFormat: 1,
+                FpsDen: 1,
+                SlotCount: (uint)_slotCount,
+                SlotStride: (uint)_slotStride,
+                State: state,
+                FrameIndex: nextFrame,
+                TimestampHns: ticks100Ns,
+                ActiveDataSize: (uint)nv12Data.Length,
+                Reserved: 0);
 
             var headerBytes = new byte[64];
             header.Write(headerBytes);
