@@ -54,24 +54,10 @@ public sealed class HostSessionService : BackgroundService
     private string _connectionMode = "usb";
     private string _targetHost = "127.0.0.1";
     /// <summary>
-    /// Starting processing values: unit zoom, saturation and channel multipliers, zero offsets, no
-    /// blur, flip or rotation.
+    /// Starting processing values: ImageProcessingSettings' neutral defaults, which leave the
+    /// picture unchanged.
     /// </summary>
-    private ImageProcessingSettings _processing = new(
-        ZoomRatio: 1.0,
-        BrightnessOffset: 0.0,
-        Contrast: 0.0,
-        Effect: "original",
-        BlurRadius: 0,
-        FlipHorizontal: false,
-        FlipVertical: false,
-        HueShift: 0.0,
-        SaturationMultiplier: 1.0,
-        RedMultiplier: 1.0,
-        GreenMultiplier: 1.0,
-        Rotation: 0.0,
-        OverlayText: null,
-        Sharpness: 1.0);
+    private ImageProcessingSettings _processing = new();
     private string _sinkName = "VirtualCamSink";
     private bool _deviceConnected;
     private string? _deviceSerial;
@@ -115,7 +101,7 @@ public sealed class HostSessionService : BackgroundService
             Fps: options.Fps,
             Codec: "h264",
             BitrateBps: 18_000_000,
-            KeyframeIntervalSeconds: 2);
+            KeyframeIntervalSec: 2);
         // With --no-adb there is no device to forward through, so the loop starts in Wi-Fi mode
         // against options.Host.
         _connectionMode = options.NoAdb ? "wifi" : "usb";
@@ -251,8 +237,8 @@ public sealed class HostSessionService : BackgroundService
 
     /// <summary>
     /// Records the pause flag under the lock, then sets the sink state outside it because the call
-    /// is asynchronous. Paused wins; otherwise the sink is Active only while video is connected,
-    /// else WaitingForDevice.
+    /// is asynchronous. PrivacyPaused wins; otherwise the sink is Streaming only while video is
+    /// connected, else Disconnected.
     /// </summary>
     public async Task SetPrivacyPausedAsync(bool paused, CancellationToken cancellationToken)
     {
@@ -268,8 +254,8 @@ public sealed class HostSessionService : BackgroundService
         if (sink is not null)
         {
             var state = paused
-                ? VirtualCameraState.Paused
-                : (hasVideo ? VirtualCameraState.Active : VirtualCameraState.WaitingForDevice);
+                ? VirtualCameraState.PrivacyPaused
+                : (hasVideo ? VirtualCameraState.Streaming : VirtualCameraState.Disconnected);
             await sink.SetStateAsync(state, cancellationToken);
         }
 
@@ -493,7 +479,7 @@ public sealed class HostSessionService : BackgroundService
                 }
                 if (!_privacyPaused)
                 {
-                    await sink.SetStateAsync(VirtualCameraState.WaitingForDevice, stoppingToken);
+                    await sink.SetStateAsync(VirtualCameraState.Disconnected, stoppingToken);
                 }
                 BroadcastState();
 
