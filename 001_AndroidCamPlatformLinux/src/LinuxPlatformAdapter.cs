@@ -64,7 +64,7 @@ namespace AndroidCam.Platform.Linux
         private byte[] _privacySlate = Array.Empty<byte>();
         /// <summary>
         /// WriteFrameAsync sets this to Streaming and SetStateAsync sets it to whatever is passed;
-        /// PrivacyActive stops frames from being written.
+        /// PrivacyPaused stops frames from being written.
         /// </summary>
         private VirtualCameraState _state;
 
