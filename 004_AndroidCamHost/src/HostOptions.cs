@@ -30,8 +30,8 @@ public sealed record HostOptions
         var options = new HostOptions();
         for (int i = 0; i < args.Length; i++)
         {
-            string? Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException($"{args[i]} needs a value.");
-            int NextInt() => int.Parse(Next()!, CultureInfo.InvariantCulture);
+            string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException($"{args[i]} needs a value.");
+            int NextInt() => int.Parse(Next(), CultureInfo.InvariantCulture);
             options = args[i] switch
             {
                 "--ui-port" => options with { UiPort = NextInt() },
@@ -40,7 +40,7 @@ public sealed record HostOptions
                 "--width" => options with { Width = NextInt() },
                 "--height" => options with { Height = NextInt() },
                 "--fps" => options with { Fps = NextInt() },
-                "--host" => options with { Host = Next()! },
+                "--host" => options with { Host = Next() },
                 "--serial" => options with { DeviceSerial = Next() },
                 "--no-adb" => options with { NoAdb = true },
                 "--launch-app" => options with { LaunchApp = true },
