@@ -371,12 +371,13 @@ public sealed class HostSessionService : BackgroundService
         var sink = _platform.CreateVirtualCameraSink();
         try
         {
+            // Opened first, so the name read below tells whether the device is active.
+            await sink.OpenAsync(_options.Width, _options.Height, _options.Fps, stoppingToken);
             lock (_stateLock)
             {
                 _activeSink = sink;
                 _sinkName = sink.Name;
             }
-            await sink.OpenAsync(_options.Width, _options.Height, _options.Fps, stoppingToken);
             BroadcastState();
 
             while (!stoppingToken.IsCancellationRequested)

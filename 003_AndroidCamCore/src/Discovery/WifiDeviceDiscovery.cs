@@ -33,9 +33,15 @@ public static class MdnsDeviceDiscovery
             // Port 0 picks an ephemeral port; mDNS responders answer queries sent from a port
             // other than 5353 directly back to that port.
             udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
-            udp.JoinMulticastGroup(MdnsMulticastAddress);
+            // ANDROIDCAM_MDNS_ADDRESS points the query at another address, such as a responder on
+            // this machine; the group is joined only when the address is multicast.
+            var address = IPAddress.Parse(Environment.GetEnvironmentVariable("ANDROIDCAM_MDNS_ADDRESS") ?? MdnsMulticastAddress.ToString());
+            if (address.GetAddressBytes()[0] is >= 224 and <= 239)
+            {
+                udp.JoinMulticastGroup(address);
+            }
             var query = BuildPtrQuery(ServiceName);
-            var destination = new IPEndPoint(MdnsMulticastAddress, MdnsPort);
+            var destination = new IPEndPoint(address, MdnsPort);
             await udp.SendAsync(query, destination, cancellationToken);
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
