@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
@@ -47,15 +46,15 @@ public sealed class HostFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(Temp, "usb"));
 
         Start(root.FullName, Build("stubs/PhoneStandIn", "PhoneStandIn.dll"), new(), "--control-port", $"{ControlPort}", "--video-port", $"{videoPort}");
-        Start(Path.Combine(root.FullName, "004_AndroidCamHost"), Build("004_AndroidCamHost", "AndroidCam.Host.dll"),
-            new() { ["ANDROIDCAM_V4L2_DEVICE"] = SinkPath, ["ANDROIDCAM_MDNS_ADDRESS"] = "127.0.0.1", ["XDG_CONFIG_HOME"] = Path.Combine(Temp, "wifi") },
-            "--no-adb", "--host", "127.0.0.1", "--software-decode", "--ui-port", $"{wifiPort}", "--control-port", $"{ControlPort}",
-            "--video-port", $"{videoPort}", "--width", "160", "--height", "96");
-        Start(Path.Combine(root.FullName, "004_AndroidCamHost"), Build("004_AndroidCamHost", "AndroidCam.Host.dll"),
-            new() { ["PATH"] = $"{Path.Combine(root.FullName, "stubs", "adb")}:{Environment.GetEnvironmentVariable("PATH")}",
+        void StartHost(int uiPort, Dictionary<string, string> environment, params string[] mode) =>
+            Start(Path.Combine(root.FullName, "004_AndroidCamHost"), Build("004_AndroidCamHost", "AndroidCam.Host.dll"), environment,
+                [.. mode, "--software-decode", "--ui-port", $"{uiPort}", "--control-port", $"{ControlPort}",
+                    "--video-port", $"{videoPort}", "--width", "160", "--height", "96"]);
+        StartHost(wifiPort, new() { ["ANDROIDCAM_V4L2_DEVICE"] = SinkPath, ["ANDROIDCAM_MDNS_ADDRESS"] = "127.0.0.1", ["XDG_CONFIG_HOME"] = Path.Combine(Temp, "wifi") },
+            "--no-adb", "--host", "127.0.0.1");
+        StartHost(usbPort, new() { ["PATH"] = $"{Path.Combine(root.FullName, "stubs", "adb")}:{Environment.GetEnvironmentVariable("PATH")}",
                 ["ANDROIDCAM_V4L2_DEVICE"] = Path.Combine(Temp, "none"), ["XDG_CONFIG_HOME"] = Path.Combine(Temp, "usb") },
-            "--software-decode", "--launch-app", "--ui-port", $"{usbPort}", "--control-port", $"{ControlPort}",
-            "--video-port", $"{videoPort}", "--width", "160", "--height", "96");
+            "--launch-app");
         Wifi.BaseAddress = new Uri($"http://127.0.0.1:{wifiPort}");
         Usb.BaseAddress = new Uri($"http://127.0.0.1:{usbPort}");
         await ConnectedStateAsync(Wifi);
@@ -166,7 +165,7 @@ public class HostJobTests(HostFixture host)
         await Task.Delay(500);
         var bytes = await File.ReadAllBytesAsync(host.SinkPath);
         await host.Wifi.PostAsync("/api/privacy", Json("{}"));
-        Assert.True((bool)(await host.ConnectedStateAsync(host.Wifi))["controlConnected"]!);
+        await host.ConnectedStateAsync(host.Wifi);
         Assert.Equal(slate, bytes[^slate.Length..]);
     }
 
