@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using AndroidCam.Core.Presets;
-using AndroidCam.Core.Protocol;
 using AndroidCam.Core.Sinks;
 using Xunit;
 
@@ -193,12 +191,14 @@ public class HostJobTests(HostFixture host)
     [Fact]
     public async Task Presets_SaveListApplyDelete()
     {
-        await host.ConnectedStateAsync(host.Wifi);
+        await host.ConnectedStateAsync(host.Wifi, Decoding);
+        await host.Wifi.PostAsync("/api/params", Json("""{"iso":800}"""));
         Assert.True((await host.Wifi.PostAsync("/api/presets/Desk", null)).IsSuccessStatusCode);
-        await new PresetStore(host.WifiPresets).SaveAsync("Night", new ConfigureStreamRequest("0", 160, 96, 30), new JsonObject { ["iso"] = 800 });
-        Assert.Contains("\"Night\"", await host.Wifi.GetStringAsync("/api/presets"));
+        await host.Wifi.PostAsync("/api/params", Json("""{"iso":100}"""));
+        Assert.Contains("\"Desk\"", await host.Wifi.GetStringAsync("/api/presets"));
 
-        Assert.Equal(HttpStatusCode.OK, (await host.Wifi.PostAsync("/api/presets/Night/apply", null)).StatusCode);
+        // A saved preset carries processing, so applying it restarts the session before the stream and params go out.
+        Assert.Equal(HttpStatusCode.OK, (await host.Wifi.PostAsync("/api/presets/Desk/apply", null)).StatusCode);
         Assert.Equal(800, (int)(await host.ConnectedStateAsync(host.Wifi))["activeParams"]!["iso"]!);
         var missing = await host.Wifi.PostAsync("/api/presets/Gone/apply", null);
         Assert.Contains("Preset 'Gone' not found.", await missing.Content.ReadAsStringAsync());

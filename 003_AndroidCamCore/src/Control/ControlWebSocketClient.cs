@@ -11,9 +11,10 @@
  *                  {"type":"telemetry",...TelemetryMessage}
  *                  {"type":"ack","id":1,"ok":true|false,"errorMessage":"..."}
  *
- * An ack answers the request with the same id. Requests made while no link is up, unanswered
- * within five seconds, or still open when the link ends get a failed ControlAck instead of an
- * exception. Unknown types are ignored.
+ * An ack answers the request with the same id. A request made while no open link is up waits up
+ * to five seconds for the next link and is sent on it. Requests that no link takes within that
+ * time, unanswered within five seconds, or still open when the link ends get a failed ControlAck
+ * instead of an exception. Unknown types are ignored.
  */
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -30,6 +31,8 @@ public sealed class ControlWebSocketClient
     private readonly ConcurrentDictionary<long, TaskCompletionSource<ControlAck>> _pending = new();
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private ClientWebSocket? _socket;
+    /// <summary>Completed with the socket of the next link to open, then replaced.</summary>
+    private TaskCompletionSource<ClientWebSocket> _nextLink = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private long _nextId;
 
     public event Action<HelloMessage>? HelloReceived;
@@ -46,6 +49,7 @@ public sealed class ControlWebSocketClient
         using var socket = new ClientWebSocket();
         await socket.ConnectAsync(new Uri($"ws://{host}:{port}/"), cancellationToken);
         _socket = socket;
+        Interlocked.Exchange(ref _nextLink, new(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(socket);
         ConnectionStateChanged?.Invoke(true);
         try
         {
@@ -93,8 +97,20 @@ public sealed class ControlWebSocketClient
 
     private async Task<ControlAck> SendRequestAsync(string type, JsonNode? payload, CancellationToken cancellationToken)
     {
+        // The next link is taken before the socket is read, so a link that opens in between is not missed.
+        var nextLink = Volatile.Read(ref _nextLink).Task;
         var socket = _socket;
-        if (socket is null) return new ControlAck(false, "Not connected.");
+        if (socket?.State != WebSocketState.Open)
+        {
+            try
+            {
+                socket = await nextLink.WaitAsync(AckTimeout, cancellationToken);
+            }
+            catch (TimeoutException)
+            {
+                return new ControlAck(false, "Not connected.");
+            }
+        }
 
         var id = Interlocked.Increment(ref _nextId);
         var tcs = new TaskCompletionSource<ControlAck>(TaskCreationOptions.RunContinuationsAsynchronously);
