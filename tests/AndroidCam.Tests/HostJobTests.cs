@@ -18,7 +18,6 @@ public sealed class HostFixture : IAsyncLifetime
     private readonly List<Process> _processes = new();
     public string Temp { get; } = Directory.CreateTempSubdirectory("androidcam-jobs").FullName;
     public string SinkPath => Path.Combine(Temp, "sink.nv12");
-    public string WifiPresets => Path.Combine(Temp, "wifi", "AndroidCam", "presets");
     public int ControlPort { get; } = FreePort();
     public HttpClient Wifi { get; } = new() { Timeout = TimeSpan.FromSeconds(20) };
     public HttpClient Usb { get; } = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -40,7 +39,7 @@ public sealed class HostFixture : IAsyncLifetime
         string Build(string project, string dll) => Path.Combine(root.FullName, project, "bin", bin.Parent!.Name, bin.Name, dll);
         int videoPort = FreePort(), wifiPort = FreePort(), usbPort = FreePort();
         File.WriteAllBytes(SinkPath, []);
-        Directory.CreateDirectory(WifiPresets);
+        Directory.CreateDirectory(Path.Combine(Temp, "wifi"));
         Directory.CreateDirectory(Path.Combine(Temp, "usb"));
 
         Start(root.FullName, Build("stubs/PhoneStandIn", "PhoneStandIn.dll"), new(), "--control-port", $"{ControlPort}", "--video-port", $"{videoPort}");
