@@ -172,6 +172,17 @@ public class HostJobTests(HostFixture host)
         var echo = await host.Wifi.PostAsync("/api/processing", Json("""{"rotationDegrees":180}"""));
         Assert.Equal(180, (int)JsonNode.Parse(await echo.Content.ReadAsStringAsync())!["rotationDegrees"]!);
         Assert.Equal(180, (int)(await host.ConnectedStateAsync(host.Wifi))["processing"]!["rotationDegrees"]!);
+
+        // A 1:1 crop of the 160x96 frame keeps its aspect: 96 columns in the middle, black (Y 16) on each side.
+        await host.Wifi.PostAsync("/api/processing", Json("""{"aspectRatio":"1:1"}"""));
+        const int frameSize = 160 * 96 * 3 / 2;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(250))
+        {
+            var bytes = await File.ReadAllBytesAsync(host.SinkPath);
+            var frame = bytes[(bytes.Length / frameSize * frameSize - frameSize)..][..frameSize];
+            if (Enumerable.Range(0, 96).All(row => frame[row * 160] == 16 && frame[row * 160 + 159] == 16)) break;
+            Assert.True(DateTime.UtcNow < deadline, "The sink's frames are not pillarboxed.");
+        }
         await host.Wifi.PostAsync("/api/processing", Json("{}"));
 
         await host.Wifi.PostAsync("/api/connection", Json("""{"mode":"usb"}"""));

@@ -30,7 +30,7 @@ public class RuleTests
     {
         Assert.Null(FfmpegFilterGraphBuilder.BuildVideoFilter(new ImageProcessingSettings(), 1920, 1080));
         var settings = new ImageProcessingSettings(AspectRatio: "1:1", RotationDegrees: -90, Brightness: 0.9);
-        Assert.Equal("crop=1080:1080:420:0,scale=1920:1080,transpose=2,eq=brightness=0.500:contrast=1.000:saturation=1.000:gamma=1.000",
+        Assert.Equal("crop=1080:1080:420:0,scale=1920:1080:force_original_aspect_ratio=decrease:force_divisible_by=2,pad=1920:1080:-1:-1,transpose=2,eq=brightness=0.500:contrast=1.000:saturation=1.000:gamma=1.000",
             FfmpegFilterGraphBuilder.BuildVideoFilter(settings, 1920, 1080));
         Assert.Equal((1080, 1920), FfmpegFilterGraphBuilder.GetOutputDimensions(settings, 1920, 1080));
     }

@@ -57,9 +57,10 @@ public sealed class PresetStore
                     presets.Add(preset);
                 }
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Skip corrupt/unreadable preset files rather than failing the whole list.
+                // Skip corrupt/unreadable preset files rather than failing the whole list; a
+                // cancellation still reaches the caller.
             }
         }
 

@@ -102,8 +102,11 @@ public static class FfmpegFilterGraphBuilder
             int cropY = (int)Math.Round((panY + 1.0) * 0.5 * maxOffsetY);
 
             filters.Add($"crop={cw}:{ch}:{cropX}:{cropY}");
-            // Whatever the crop, this step always leaves a frame of outputWidth x outputHeight.
-            filters.Add($"scale={outputWidth}:{outputHeight}");
+            // Whatever the crop, this step always leaves a frame of outputWidth x outputHeight. An
+            // aspect crop is fitted inside it and padded with black, so its aspect ratio is kept.
+            filters.Add(targetAspect.HasValue
+                ? $"scale={outputWidth}:{outputHeight}:force_original_aspect_ratio=decrease:force_divisible_by=2,pad={outputWidth}:{outputHeight}:-1:-1"
+                : $"scale={outputWidth}:{outputHeight}");
         }
 
         // 2. Rotation

@@ -111,9 +111,11 @@ public sealed class MjpegPreviewService : IAsyncDisposable
     {
         lock (_sync)
         {
-            // A process that has exited falls through and is replaced by a fresh one.
+            // A process that has exited falls through, is torn down with its channel and token,
+            // and is replaced by a fresh one.
             if (_process is { HasExited: false })
                 return;
+            StopProcess();
 
             var startInfo = new ProcessStartInfo
             {
