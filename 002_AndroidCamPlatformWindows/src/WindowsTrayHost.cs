@@ -4,8 +4,8 @@
  * Double-clicking opens the control UI address through the shell. Right-clicking builds a menu
  * whose checkmarks are read fresh from the privacy callback and the registry. Menu choices come
  * back as WM_COMMAND to the same window procedure, which calls the host's callbacks or flips the
- * per-user Run entry. Dispose posts WM_QUIT, and the loop's cleanup then removes the icon and
- * destroys the window on that thread.
+ * per-user Run entry. Dispose posts WM_QUIT (the tray thread does when Dispose came before its
+ * window), and the loop's cleanup then removes the icon and destroys the window on that thread.
  */
 using System;
 using System.Diagnostics;
@@ -163,7 +163,7 @@ namespace AndroidCam.Platform.Windows
             if (_disposed) return;
             _disposed = true;
             // WM_QUIT makes GetMessageW return 0, which ends the loop; if the window does not
-            // exist yet, nothing is posted.
+            // exist yet, the tray thread posts it once the window is made.
             if (_hwnd != 0)
                 PostMessageW(_hwnd, WmQuit, 0, 0);
         }
@@ -214,6 +214,8 @@ namespace AndroidCam.Platform.Windows
             // nid is kept for the NimDelete in the finally block, which identifies the icon by the
             // same window and uID 1.
             Shell_NotifyIconW(NimAdd, ref nid);
+            if (_disposed)
+                PostMessageW(_hwnd, WmQuit, 0, 0);
 
             // Win32 message pump
             try

@@ -3,7 +3,7 @@
  * source CLSID, and starts it. TryStart returns true at once when the camera is already active,
  * and it never throws. Each failure, including a missing DLL or entry point, ends as false plus a
  * reason in LastStatusMessage. On success the COM object is held until Stop, which stops and
- * removes the camera and then releases it; Dispose just calls Stop.
+ * removes the camera, releases it and shuts Media Foundation down; Dispose just calls Stop.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -54,10 +54,12 @@ public sealed class WindowsVirtualCameraActivator : IDisposable
             return true;
         }
 
+        int startupHr = -1;
         try
         {
-            // The HRESULT from MFStartup is ignored; only the calls that follow decide success.
-            MFStartup(0x00020070, 0); // MF_VERSION, MFSTARTUP_FULL
+            // The HRESULT from MFStartup only tells whether an MFShutdown is owed; the calls that
+            // follow decide success.
+            startupHr = MFStartup(0x00020070, 0); // MF_VERSION, MFSTARTUP_FULL
 
             var hr = MFCreateVirtualCamera(
                 MFVirtualCameraTypeSoftwareCameraSource,
@@ -108,6 +110,12 @@ public sealed class WindowsVirtualCameraActivator : IDisposable
             LastStatusMessage = $"Virtual camera activation skipped: {ex.Message}";
             return false;
         }
+        finally
+        {
+            // Each successful MFStartup is paired with one MFShutdown: here when no camera
+            // started, in Stop once the started camera is released.
+            if (startupHr >= 0 && !_started) MFShutdown();
+        }
     }
 
     public void Stop()
@@ -146,6 +154,7 @@ public sealed class WindowsVirtualCameraActivator : IDisposable
 
             _virtualCamera = null;
             _started = false;
+            MFShutdown();
         }
     }
 
@@ -153,6 +162,9 @@ public sealed class WindowsVirtualCameraActivator : IDisposable
 
     [DllImport("mfplat.dll", ExactSpelling = true)]
     private static extern int MFStartup(uint version, uint flags);
+
+    [DllImport("mfplat.dll", ExactSpelling = true)]
+    private static extern int MFShutdown();
 
     /// <summary>
     /// PreserveSig returns the HRESULT that TryStart checks instead of throwing, and the camera
