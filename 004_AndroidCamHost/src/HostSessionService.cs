@@ -472,13 +472,15 @@ public sealed class HostSessionService : BackgroundService
 
                 // Reached after every session end or handled error. It marks everything
                 // disconnected and, unless privacy is paused, shows the waiting state on the sink.
+                bool paused;
                 lock (_stateLock)
                 {
                     _deviceConnected = false;
                     _controlConnected = false;
                     _videoConnected = false;
+                    paused = _privacyPaused;
                 }
-                if (!_privacyPaused)
+                if (!paused)
                 {
                     await sink.SetStateAsync(VirtualCameraState.Disconnected, stoppingToken);
                 }
