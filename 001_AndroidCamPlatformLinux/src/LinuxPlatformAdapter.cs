@@ -139,8 +139,10 @@ namespace AndroidCam.Platform.Linux
                         FileShare.ReadWrite);
 
                     // The format is set before the first write so readers see NV12 at this size,
-                    // and the disconnected slate gives them a picture at once.
-                    ConfigureFormatLocked(_width, _height);
+                    // and the disconnected slate gives them a picture at once. A device that
+                    // refuses the format is not opened.
+                    if (!ConfigureFormatLocked(_width, _height))
+                        throw new IOException("The device refused the NV12 format.");
                     WriteBytesLocked(_disconnectedSlate);
                 }
                 catch (Exception ex)
@@ -165,14 +167,17 @@ namespace AndroidCam.Platform.Linux
                     return ValueTask.CompletedTask;
 
                 // A size change, for example from 1920x1080 to 1280x720, rebuilds both slates and
-                // resets the device format before the new frame is written.
+                // resets the device format before the new frame is written. A size the driver
+                // refuses, for example while a reader holds the device, drops the frame and is
+                // tried again with the next one, so no frame is written under the old format.
                 if (frame.Width != _width || frame.Height != _height)
                 {
+                    if (!ConfigureFormatLocked(frame.Width, frame.Height))
+                        return ValueTask.CompletedTask;
                     _width = frame.Width;
                     _height = frame.Height;
                     _disconnectedSlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.Disconnected);
                     _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyPaused);
-                    ConfigureFormatLocked(_width, _height);
                 }
 
                 _state = VirtualCameraState.Streaming;
@@ -221,9 +226,9 @@ namespace AndroidCam.Platform.Linux
         /// </summary>
         public async ValueTask DisposeAsync() => await CloseAsync();
 
-        private void ConfigureFormatLocked(int width, int height)
+        private bool ConfigureFormatLocked(int width, int height)
         {
-            if (_deviceStream is null) return;
+            if (_deviceStream is null) return false;
 
             // NV12 has a full-size luma plane of width bytes per row and a half-size interleaved
             // chroma plane. For 1920x1080 this gives BytesPerLine 1920 and SizeImage 1920*1080*3/2
@@ -240,8 +245,9 @@ namespace AndroidCam.Platform.Linux
             };
 
             // Uses the FileStream's own descriptor, so the format applies to the same open handle
-            // that frames are written through.
-            ioctl((int)_deviceStream.SafeFileHandle.DangerousGetHandle(), VidiocSFmt, ref fmt);
+            // that frames are written through. A plain file (ENOTTY, 25) has no format to set.
+            return ioctl((int)_deviceStream.SafeFileHandle.DangerousGetHandle(), VidiocSFmt, ref fmt) == 0
+                || Marshal.GetLastPInvokeError() == 25;
         }
 
         private void WriteBytesLocked(byte[] data)
@@ -256,7 +262,14 @@ namespace AndroidCam.Platform.Linux
                 // call.
                 _deviceStream.Flush();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed write or flush, for example once the module is unloaded, leaves the
+                // sink inactive instead of writing on into a broken stream.
+                Console.WriteLine($"[VirtualCam] Writing to '{_devicePath}' failed: {ex.Message}");
+                try { _deviceStream.Dispose(); } catch { }
+                _deviceStream = null;
+            }
         }
     }
 }
