@@ -44,7 +44,7 @@ public sealed class HostFixture : IAsyncLifetime
 
         Start(root.FullName, Build("stubs/PhoneStandIn", "PhoneStandIn.dll"), new(), "--control-port", $"{ControlPort}", "--video-port", $"{videoPort}");
         void StartHost(int uiPort, Dictionary<string, string> environment, params string[] mode) =>
-            Start(Path.Combine(root.FullName, "004_AndroidCamHost"), Build("004_AndroidCamHost", "AndroidCam.Host.dll"), environment,
+            Start(Path.Combine(root.FullName, "AndroidCam.Host"), Build("AndroidCam.Host", "AndroidCam.Host.dll"), environment,
                 [.. mode, "--software-decode", "--ui-port", $"{uiPort}", "--control-port", $"{ControlPort}",
                     "--video-port", $"{videoPort}", "--width", "160", "--height", "96"]);
         StartHost(wifiPort, new() { ["ANDROIDCAM_V4L2_DEVICE"] = SinkPath, ["ANDROIDCAM_MDNS_ADDRESS"] = "127.0.0.1", ["XDG_CONFIG_HOME"] = Path.Combine(Temp, "wifi") },
