@@ -591,7 +591,7 @@ public sealed class HostSessionService : BackgroundService
                     decoderStarted = true;
                 }
 
-                // Decoder is set whenever decodeStarted is true; the check only guards the
+                // Decoder is set whenever decoderStarted is true; the check only guards the
                 // nullable local.
                 if (decoder is not null)
                 {

@@ -42,7 +42,7 @@ namespace AndroidCam.Platform.Windows
         /// Name or file path that the mapping was opened under; until OpenAsync succeeds it holds
         /// the local name.
         /// </summary>
-        private string _activeMappingName = @"Local\AndroidCam_SharedVideo_v1";
+        private string _activeMappingName = SharedVideoLayout.DefaultMappingName;
         private VirtualCameraState _state = VirtualCameraState.Disconnected;
 
         private int _width = 1920;
@@ -55,8 +55,8 @@ namespace AndroidCam.Platform.Windows
 
         public WindowsSharedMemoryVirtualCameraSink(
             string? mappingName = null,
-            int slotCount = 3,
-            int slotStride = 12441600,
+            int slotCount = SharedVideoLayout.DefaultSlotCount,
+            int slotStride = SharedVideoLayout.DefaultSlotStride,
             bool activateVirtualCamera = true)
         {
             _explicitMappingName = mappingName;
@@ -137,7 +137,7 @@ namespace AndroidCam.Platform.Windows
                     _privacySlate = Nv12SlateGenerator.CreateSlate(_width, _height, VirtualCameraState.PrivacyPaused);
                 }
 
-                // An accepted frame moves any state other than Privacy to Connected, so resuming
+                // An accepted frame moves any state other than PrivacyPaused to Streaming, so resuming
                 // after Disconnected needs no separate state call.
                 _state = VirtualCameraState.Streaming;
                 WriteBufferLocked(frame.Data, frame.Width, frame.Height, VirtualCameraState.Streaming);
@@ -152,8 +152,8 @@ namespace AndroidCam.Platform.Windows
                 _state = state;
                 if (_accessor == null) return Task.CompletedTask;
 
-                // Connected writes nothing here; the next frame replaces the slate. Leaving
-                // Privacy needs this call, because WriteFrameAsync drops frames while in Privacy.
+                // Streaming writes nothing here; the next frame replaces the slate. Leaving
+                // PrivacyPaused needs this call, because WriteFrameAsync drops frames while in PrivacyPaused.
                 if (state == VirtualCameraState.PrivacyPaused)
                 {
                     WriteBufferLocked(_privacySlate, _width, _height, VirtualCameraState.PrivacyPaused);
@@ -210,20 +210,17 @@ namespace AndroidCam.Platform.Windows
                 return (mmf, explicitName);
             }
 
-            const string SharedFilePath = @"C:\ProgramData\AndroidCam\shared_video.bin";
-            const string GlobalMappingName = @"Global\AndroidCam_SharedVideo_v1";
-            const string LocalMappingName = @"Local\AndroidCam_SharedVideo_v1";
 
             try
             {
-                var fileMapDir = Path.GetDirectoryName(SharedFilePath);
+                var fileMapDir = Path.GetDirectoryName(SharedVideoLayout.DefaultSharedFilePath);
                 if (!string.IsNullOrWhiteSpace(fileMapDir))
                 {
                     Directory.CreateDirectory(fileMapDir);
                 }
 
                 var fs = new FileStream(
-                    SharedFilePath,
+                    SharedVideoLayout.DefaultSharedFilePath,
                     FileMode.OpenOrCreate,
                     FileAccess.ReadWrite,
                     FileShare.Read | FileShare.Write | FileShare.Delete);
@@ -240,7 +237,7 @@ namespace AndroidCam.Platform.Windows
                     HandleInheritability.None,
                     leaveOpen: false);
 
-                return (mmf, SharedFilePath);
+                return (mmf, SharedVideoLayout.DefaultSharedFilePath);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             {
@@ -251,13 +248,13 @@ namespace AndroidCam.Platform.Windows
             // the required privilege, and then the per-session Local name is used.
             try
             {
-                var mmf = MemoryMappedFile.CreateOrOpen(GlobalMappingName, capacity, MemoryMappedFileAccess.ReadWrite);
-                return (mmf, GlobalMappingName);
+                var mmf = MemoryMappedFile.CreateOrOpen(SharedVideoLayout.GlobalMappingName, capacity, MemoryMappedFileAccess.ReadWrite);
+                return (mmf, SharedVideoLayout.GlobalMappingName);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is IOException)
             {
-                var mmf = MemoryMappedFile.CreateOrOpen(LocalMappingName, capacity, MemoryMappedFileAccess.ReadWrite);
-                return (mmf, LocalMappingName);
+                var mmf = MemoryMappedFile.CreateOrOpen(SharedVideoLayout.DefaultMappingName, capacity, MemoryMappedFileAccess.ReadWrite);
+                return (mmf, SharedVideoLayout.DefaultMappingName);
             }
         }
 
@@ -283,11 +280,11 @@ namespace AndroidCam.Platform.Windows
             var ticks100Ns = (ulong)(Stopwatch.GetTimestamp() * 10_000_000d / Stopwatch.Frequency);
             var header = new SharedVideoHeader(
                 Magic: 0x4D414341,
-                Version: 1,
+                Version: SharedVideoLayout.Version,
                 Width: (uint)width,
                 Height: (uint)height,
                 FpsNum: (uint)_fps,
-                PixelFormat: 1,
+                PixelFormat: SharedVideoLayout.PixelFormatNv12,
                 FpsDen: 1,
                 SlotCount: (uint)_slotCount,
                 SlotStride: (uint)_slotStride,
@@ -297,7 +294,7 @@ namespace AndroidCam.Platform.Windows
                 ActiveDataSize: (uint)nv12Data.Length,
                 Reserved: 0);
 
-            var headerBytes = new byte[64];
+            var headerBytes = new byte[SharedVideoLayout.HeaderSize];
             header.Write(headerBytes);
             _accessor.WriteArray(0, headerBytes, 0, headerBytes.Length);
             _accessor.Flush();

@@ -33,8 +33,8 @@ public readonly record struct SharedVideoHeader(
     /// ignored.
     /// </summary>
     public static SharedVideoHeader Read(ReadOnlySpan<byte> buffer) {
-        if (buffer.Length < 64) {
-            throw new ArgumentException($"Buffer must be at least {64} bytes.", nameof(buffer));
+        if (buffer.Length < SharedVideoLayout.HeaderSize) {
+            throw new ArgumentException($"Buffer must be at least {SharedVideoLayout.HeaderSize} bytes.", nameof(buffer));
         }
 
         // State is cast from the raw 32-bit value with no check that it names a defined member, so
@@ -61,8 +61,8 @@ public readonly record struct SharedVideoHeader(
     /// are never touched.
     /// </summary>
     public void Write(Span<byte> buffer) {
-        if (buffer.Length < 64) {
-            throw new ArgumentException($"Buffer must be at least {64} bytes.", nameof(buffer));
+        if (buffer.Length < SharedVideoLayout.HeaderSize) {
+            throw new ArgumentException($"Buffer must be at least {SharedVideoLayout.HeaderSize} bytes.", nameof(buffer));
         }
 
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.Slice(0, 4), Magic);

@@ -29,7 +29,7 @@ public sealed class VideoStreamClient
         await client.ConnectAsync(host, port, cancellationToken);
         using var stream = client.GetStream();
 
-        var headerBuffer = new byte[16];
+        var headerBuffer = new byte[VideoPacketHeader.Size];
         var statsWatch = Stopwatch.StartNew();
         long intervalFrames = 0;
         long intervalBytes = 0;
@@ -78,7 +78,7 @@ public sealed class VideoStreamClient
                 lastFrameTicks = nowTicks;
             }
 
-            intervalBytes += 16u + header.PayloadSize;
+            intervalBytes += VideoPacketHeader.Size + header.PayloadSize;
 
             if (statsWatch.ElapsedMilliseconds >= 1000)
             {
