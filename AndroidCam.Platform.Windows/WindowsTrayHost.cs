@@ -208,7 +208,7 @@ namespace AndroidCam.Platform.Windows
                 uID          = 1,
                 uFlags       = NifMessage | NifIcon | NifTip,
                 uCallbackMessage = WmTrayIcon,
-                hIcon        = LoadIconW(0, (nint)32512), // IDI_APPLICATION
+                hIcon        = LoadIconW(0, 32512), // IDI_APPLICATION
                 szTip        = "AndroidCam Host"
             };
             // nid is kept for the NimDelete in the finally block, which identifies the icon by the

@@ -18,7 +18,7 @@ public sealed record CameraPreset(
     ConfigureStreamRequest Stream,
     JsonObject Params,
     DateTimeOffset UpdatedAtUtc,
-    AndroidCam.Core.Processing.ImageProcessingSettings? Processing = null);
+    ImageProcessingSettings? Processing = null);
 
 /// <summary>
 /// Persists presets as one JSON file each inside a directory.
